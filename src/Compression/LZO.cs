@@ -1,0 +1,59 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Retro.Compression
+{
+    public class LZO : Compression
+    {
+        private const string LzoPath = "lzo2.dll";
+        
+        IntPtr Memory;
+
+        [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
+        private static extern int __lzo_init_v2(uint v, int s1, int s2, int s3, int s4, int s5, int s6, int s7, int s8, int s9);
+
+        [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
+        private static extern int lzo1x_decompress(byte[] src, int src_len, byte[] dst, ref int dst_len, System.DBNull wrkmem);
+
+        [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
+        private static extern int lzo1x_999_compress(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr memory);
+
+        public LZO()
+        {
+            // 0x70000 bytes of unmanaged work memory for lzo1x_999_compress, held until Close.
+            Memory = Marshal.AllocHGlobal(0x70000);
+
+            // Initializes the library once per compressor; the -1 arguments ask it to skip its
+            // type-size checks.
+            __lzo_init_v2(1, -1, -1, -1, -1, -1, -1, -1, -1, -1);
+        }
+
+		public override byte[] Decompress(byte[] Source, int DecompressedSize)
+        {
+            byte[] Output = new byte[DecompressedSize];
+            // The return code is ignored, so a failed decompress returns a buffer that may be only
+            // partly filled.
+            lzo1x_decompress(Source, Source.Length, Output, ref DecompressedSize, null);
+           
+            return Output;
+		}
+
+
+		public override byte[] Compress(byte[] Source)
+        {
+            // Output is sized at twice the input as room for data that grows when compressed.
+            byte[] Output = new byte[Source.Length * 2];
+            int OutputSize = 0;
+            // OutputSize goes in as 0 and comes back as the compressed length used to trim the
+            // buffer.
+            lzo1x_999_compress(Source, Source.Length, Output, ref OutputSize, Memory);
+            Array.Resize(ref Output, OutputSize);
+            return Output;
+		}
+
+		public override void Close()
+		{
+            Marshal.FreeHGlobal(Memory);
+		}
+    }
+}

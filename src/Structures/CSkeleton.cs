@@ -1,0 +1,10 @@
+namespace Retro.Structures
+{
+    public class CSkeleton : CStructure
+    {
+        public CSkeleton(ulong AssetID)
+        {
+            this.AssetID = AssetID;
+        }
+    }
+}

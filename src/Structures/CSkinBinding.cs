@@ -1,0 +1,10 @@
+namespace Retro.Structures
+{
+    public class CSkinBinding : CStructure
+    {
+        public CSkinBinding(ulong AssetID)
+        {
+            this.AssetID = AssetID;
+        }
+    }
+}
