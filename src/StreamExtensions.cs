@@ -354,6 +354,11 @@ namespace Retro
             }
         }
 
+        public static void WritePadding(this Stream Stream, int PaddedTo)
+        {
+            Stream.WritePadding(PaddedTo, 0);
+        }
+
         public static void WritePadding(this Stream Stream, int PaddedTo, byte PadValue)
         {
             if(Stream.Position % PaddedTo != 0)

@@ -13,7 +13,7 @@ namespace Retro.Compression
         private static extern int __lzo_init_v2(uint v, int s1, int s2, int s3, int s4, int s5, int s6, int s7, int s8, int s9);
 
         [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
-        private static extern int lzo1x_decompress(byte[] src, int src_len, byte[] dst, ref int dst_len, System.DBNull wrkmem);
+        private static extern int lzo1x_decompress(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr wrkmem);
 
         [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
         private static extern int lzo1x_999_compress(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr memory);
@@ -33,7 +33,7 @@ namespace Retro.Compression
             byte[] Output = new byte[DecompressedSize];
             // The return code is ignored, so a failed decompress returns a buffer that may be only
             // partly filled.
-            lzo1x_decompress(Source, Source.Length, Output, ref DecompressedSize, null);
+            lzo1x_decompress(Source, Source.Length, Output, ref DecompressedSize, IntPtr.Zero);
            
             return Output;
 		}

@@ -1,9 +1,10 @@
 using Retro.Compression;
 using Retro.Managers;
-using Retro.Misc;
+using static Retro.Misc;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Retro.Files
 {
@@ -89,7 +90,7 @@ namespace Retro.Files
 
         public PAK(string Folder, string File)
         {
-            PakPath = Folder.FixFolder() + File;
+            PakPath = Misc.FixFolder(Folder) + File;
             ReadPak();
         }
 
@@ -489,8 +490,8 @@ namespace Retro.Files
 
             if (Version == VersionEnum.TWO)
             {
-                MainFileLength = Misc.Misc.RoundUp(MainFileLength, 64);
-                FileListLength = Misc.Misc.RoundUp(FileListLength, 64);
+                MainFileLength = Misc.RoundUp(MainFileLength, 64);
+                FileListLength = Misc.RoundUp(FileListLength, 64);
             }
             
             if (Version == VersionEnum.ONE)
@@ -503,7 +504,7 @@ namespace Retro.Files
 
                 FileContentsOffset = FileListOffset;
                 FileContentsOffset += FileListLength;
-                FileContentsOffset = Misc.Misc.RoundUp(FileContentsOffset, 32);
+                FileContentsOffset = Misc.RoundUp(FileContentsOffset, 32);
             }
             else if (Version == VersionEnum.TWO)
             {

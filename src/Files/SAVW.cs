@@ -4,7 +4,7 @@ using System.IO;
 using Retro.Structures;
 using System.Linq;
 using Retro.Managers;
-using Retro.Misc;
+using static Retro.Misc;
 using Retro;
 
 namespace Retro.Files

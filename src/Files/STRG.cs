@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Retro.Managers;
-using Retro.Misc;
+using static Retro.Misc;
 using Retro.Structures;
 
 namespace Retro.Files

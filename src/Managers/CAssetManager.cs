@@ -224,7 +224,7 @@ namespace Retro.Managers
                 // such assets get an ID that depends on where the folder is.
                 if (!ulong.TryParse(Path.GetFileNameWithoutExtension(Asset), out AssetID))
                 {
-                    AssetID = Misc.Misc.HashString(Asset);
+                    AssetID = Misc.HashString(Asset);
                 }
 
                 SetAssetInfo(AssetID, Folder , false, Path.GetExtension(Asset), (int)new FileInfo(Asset).Length);

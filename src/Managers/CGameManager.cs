@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Retro.Misc;
+using static Retro.Misc;
 using Retro.Files;
-using Retro.Files.MLVL;
+using static Retro.Files.MLVL;
 using Retro.Structures;
 using Retro.Compression;
 

@@ -1,6 +1,6 @@
 using Retro;
 using Retro.Structures;
-using Retro.Misc;
+using static Retro.Misc;
 using System;
 using System.Collections.Generic;
 using System.Linq;

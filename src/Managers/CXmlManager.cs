@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Globalization;
 using System.Reflection;
-using Retro.Misc;
+using static Retro.Misc;
 using Retro.Structures;
 
 namespace Retro.Managers

@@ -1,5 +1,5 @@
 using Retro.Structures;
-using Retro.Misc;
+using static Retro.Misc;
 
 namespace Retro.Managers
 {

@@ -1,4 +1,4 @@
-using Retro.Misc;
+using static Retro.Misc;
 using System;
 using System.Xml;
 
