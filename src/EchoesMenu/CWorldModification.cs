@@ -51,9 +51,12 @@ namespace EchoesMenu
             for (int i = 1; i <= 5; i++)
             {
                 // Open pak
-                CMisc.WriteToConsole("Opening Metroid" + i + ".pak...");
-                CAssetManager.OpenPak(CSettings.Folder + "Metroid" + i + ".pak", true);
-                CurrentPak = CAssetManager.GetPak("Metroid" + i).Pak;
+                CMisc.WriteToConsole("Opening " + CSettings.PakPrefix + i + ".pak...");
+                CAssetManager.OpenPak(CSettings.Folder + CSettings.PakPrefix + i + ".pak", true);
+                CurrentPak = CAssetManager.GetPak(CSettings.PakPrefix + i).Pak;
+                // The shared assets (the hub area and its string table) go into every pak.
+                foreach (ulong Asset in CMain.Assets)
+                    CurrentPak.InsertFileAt(Asset, 0);
 
                 // Get the CWorld and add the menu area
                 CWorld World = CGameManager.Worlds[0];
@@ -82,7 +85,7 @@ namespace EchoesMenu
                 }
 
                 // Save all neccessary data
-                CMisc.WriteToConsole("Saving Metroid" + i + ".pak...");
+                CMisc.WriteToConsole("Saving " + CSettings.PakPrefix + i + ".pak...");
                 CAssetManager.SaveAllPaks();
                 // These static fields are cleared so that nothing from this pak carries over into
                 // the next one.

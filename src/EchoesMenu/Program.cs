@@ -52,17 +52,6 @@ namespace EchoesMenu
                     return;
                 }
 
-                // The folder must be set before CheckFolder, which reads CSettings.Folder rather
-                // than taking a parameter.
-                CSettings.Folder = Retro.Misc.FixFolder(args[0]);
-
-                if (!CheckFolder())
-                {
-                    Console.WriteLine("Could not find the extracted Echoes files in the specified folder!");
-                    Console.ReadKey(true);
-                    return;
-                }
-
                 // Options start at index 1 because args[0] is always the folder.
                 for (int i = 1; i < args.Length; i++)
                 {
@@ -80,6 +69,17 @@ namespace EchoesMenu
                                 CSettings.BackupFolder = Folder;
                             break;
                     }
+                }
+
+                // The folder must be set before CheckFolder, which reads CSettings.Folder rather
+                // than taking a parameter.
+                CSettings.Folder = Retro.Misc.FixFolder(args[0]);
+
+                if (!CheckFolder())
+                {
+                    Console.WriteLine("Could not find the extracted Echoes files in the specified folder!");
+                    Console.ReadKey(true);
+                    return;
                 }
             }
             try
