@@ -23,9 +23,7 @@ namespace EchoesMenu
 
         private static CScriptObject GetInstance(string Type, uint ID)
         {
-            CScriptObjectManager.CScriptObjectData Data;
-            if (!CScriptObjectManager.ObjectData.TryGetValue(Type, out Data))
-                Data = CScriptObjectManager.OtherData[Type];
+            CScriptObjectManager.CScriptObjectData Data = CScriptObjectManager.GetObjectData(Type);
 
             CScriptObject Object = new CScriptObject() { Type = Type, ID = ID };
             foreach (CScriptObjectManager.CPropertyData Property in Data.Properties)

@@ -46,7 +46,7 @@ namespace Retro.Managers
 		/// <summary>
 		/// The template of a type: object types first, then the other (tweak) types; null if neither has it.
 		/// </summary>
-		private static CScriptObjectData GetObjectData(string Type)
+		public static CScriptObjectData GetObjectData(string Type)
 		{
 			CScriptObjectData Data;
 			if (ObjectData.TryGetValue(Type, out Data) || OtherData.TryGetValue(Type, out Data))
