@@ -13,7 +13,7 @@ namespace Retro.Compression
         private static extern int __lzo_init_v2(uint v, int s1, int s2, int s3, int s4, int s5, int s6, int s7, int s8, int s9);
 
         [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
-        private static extern int lzo1x_decompress(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr wrkmem);
+        private static extern int lzo1x_decompress_safe(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr wrkmem);
 
         [DllImport(LzoPath, CallingConvention=CallingConvention.Cdecl)]
         private static extern int lzo1x_999_compress(byte[] src, int src_len, byte[] dst, ref int dst_len, IntPtr memory);
@@ -31,9 +31,10 @@ namespace Retro.Compression
 		public override byte[] Decompress(byte[] Source, int DecompressedSize)
         {
             byte[] Output = new byte[DecompressedSize];
-            // The return code is ignored, so a failed decompress returns a buffer that may be only
-            // partly filled.
-            lzo1x_decompress(Source, Source.Length, Output, ref DecompressedSize, IntPtr.Zero);
+            // The safe decompressor reports corrupt or truncated data instead of reading or
+            // writing past the buffers.
+            if (lzo1x_decompress_safe(Source, Source.Length, Output, ref DecompressedSize, IntPtr.Zero) != 0)
+                throw new Exception("An error occured when attempting to decompress.");
            
             return Output;
 		}
@@ -41,8 +42,9 @@ namespace Retro.Compression
 
 		public override byte[] Compress(byte[] Source)
         {
-            // Output is sized at twice the input as room for data that grows when compressed.
-            byte[] Output = new byte[Source.Length * 2];
+            // LZO's worst case for data that does not compress: the input, a sixteenth more, and
+            // 67 bytes.
+            byte[] Output = new byte[Source.Length + Source.Length / 16 + 64 + 3];
             int OutputSize = 0;
             // OutputSize goes in as 0 and comes back as the compressed length used to trim the
             // buffer.

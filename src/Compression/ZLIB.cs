@@ -13,6 +13,9 @@ namespace Retro.Compression
         [DllImport(ZlibPath, CallingConvention = CallingConvention.Cdecl)]
         private static extern int compress2(byte[] destBuffer, ref uint destLen, byte[] sourceBuffer, uint sourceLen, int level);
 
+        [DllImport(ZlibPath, CallingConvention = CallingConvention.Cdecl)]
+        private static extern uint compressBound(uint sourceLen);
+
         public ZLIB()
         {
 
@@ -44,8 +47,8 @@ namespace Retro.Compression
         {
             try
             {
-                // Twice the input leaves room for zlib's overhead on data that does not compress.
-                byte[] Output = new byte[Source.Length * 2];
+                // zlib's own bound leaves room for its overhead on data that does not compress.
+                byte[] Output = new byte[compressBound((uint)Source.Length)];
                 uint OutputSize = (uint)Output.Length;
                 // Level 9 is zlib's highest compression.
                 if(compress2(Output, ref OutputSize, Source, (uint)Source.Length, 9) < 0)

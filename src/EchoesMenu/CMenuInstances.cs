@@ -29,15 +29,6 @@ namespace EchoesMenu
             foreach (CScriptObjectManager.CPropertyData Property in Data.Properties)
                 Object.Properties.Add(new CScriptObject.CProperty(Property.Name, Property.Type, Property.ID, GetZeroValue(Property), Property.Specification));
 
-            // The root entry is shared by every template, so its name and child count are the
-            // object's own only once set here.
-            CScriptObject.CProperty Root = Object.Properties[0];
-            Root.Name = Data.Name;
-            int RootCount = 0;
-            for (int i = 1; i < Object.Properties.Count; i += 1 + CScriptObjectManager.CountDescendants(Object.Properties, i))
-                RootCount++;
-            Root.Value = RootCount;
-
             foreach (CScriptObject.CProperty Property in Object.Properties)
                 if (Property.Name == "Active")
                     Property.Value = true;

@@ -424,15 +424,16 @@ namespace Retro.Files
         
         void WriteAll(string Path, bool Reopen)
         {
-            // Output always goes to a temporary file beside PakPath and then replaces PakPath,
-            // whatever Path is passed in.
-            using (FileStream Writer = new FileStream(PakPath + TEMP, FileMode.Create))
+            // Output goes to a temporary file beside Path and then replaces Path, which becomes
+            // the archive's path.
+            using (FileStream Writer = new FileStream(Path + TEMP, FileMode.Create))
             {
                 // Offsets must be set before anything is written, because WriteFiles seeks to
                 // FileListOffset and FileContentsOffset.
                 SetWritingOffsets();
 
                 WriteHeader(Writer);
+                Writer.Position = MainFileOffset;
                 WriteMainFileInfo(Writer);
                 WriteFiles(Writer);
 
@@ -442,7 +443,7 @@ namespace Retro.Files
                 WriteSectionLengths(Writer);
             }
 
-            Path = PakPath;
+            PakPath = Path;
             ReplaceOriginalPakWithTemp();
             // Close discards the lists, so they are filled again only if Reopen is set.
             Close();
@@ -541,6 +542,7 @@ namespace Retro.Files
                 SectionLengths[1].Length = FileListLength;
                 SectionLengths[2].Length = FileContentsLength;
 
+                Writer.Position = 0x40;
                 Writer.WriteInt(SectionLengths.Length);
                 foreach (SectionLength Section in SectionLengths)
                 {

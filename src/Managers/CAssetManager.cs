@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Retro.Files;
@@ -214,20 +215,20 @@ namespace Retro.Managers
 
             AssetSource = ESource.Folder;
 
-            CAssetManager.Folder = Folder;
+            CAssetManager.Folder = Misc.FixFolder(Folder);
 
             foreach (string Asset in Directory.GetFiles(Folder)) 
             {
                 ulong AssetID;
 
-                // File names that are not decimal IDs fall back to a hash of the full path, so
-                // such assets get an ID that depends on where the folder is.
-                if (!ulong.TryParse(Path.GetFileNameWithoutExtension(Asset), out AssetID))
+                // File names are hexadecimal IDs, as GetFile builds them; others fall back to a hash
+                // of the full path, so such assets get an ID that depends on where the folder is.
+                if (!ulong.TryParse(Path.GetFileNameWithoutExtension(Asset), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out AssetID))
                 {
                     AssetID = Misc.HashString(Asset);
                 }
 
-                SetAssetInfo(AssetID, Folder , false, Path.GetExtension(Asset), (int)new FileInfo(Asset).Length);
+                SetAssetInfo(AssetID, Folder , false, Path.GetExtension(Asset).TrimStart('.'), (int)new FileInfo(Asset).Length);
             }
         }
         #endregion
@@ -248,6 +249,7 @@ namespace Retro.Managers
                 AssetInfo.Length = (int)Data.Length;
                 AssetInfo.Compressed = false;
 
+                Data.Position = 0;
                 return Data;
             }
 
@@ -367,6 +369,8 @@ namespace Retro.Managers
             }
 
             AssetInfoList.Clear();
+            // Back to the starting source, so a pak can be opened after a folder is closed.
+            AssetSource = ESource.PAK;
 
             // When saved files are kept, they are the only assets left registered after a close.
             if(!KeepSavedFiles)

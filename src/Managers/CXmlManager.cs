@@ -313,9 +313,8 @@ namespace Retro.Managers
 		{
 			//This section instantly reads to the first count element, to explode the template if it's master.
 			Reader.ReadToFollowing("count");
-			// The shared table entry itself is changed, not a copy, so each object that passes
-			// through here overwrites its name and specification.
-			CScriptObjectManager.CPropertyData CountProperty = CScriptObjectManager.Properties[0xFFFFFFFF];
+			// Each object gets its own copy of the shared root entry, holding its name and count.
+			CScriptObjectManager.CPropertyData CountProperty = new CScriptObjectManager.CPropertyData(0xFFFFFFFF, null, CScriptObjectManager.Properties[0xFFFFFFFF].Type, null);
 			CountProperty.Name = Data.Name;
 			CountProperty.Specification = Reader.ReadElementContentAsString();
 			Data.Properties.Add(CountProperty);
@@ -336,9 +335,10 @@ namespace Retro.Managers
 					case "struct":
 						{
 							uint StructID = UInt32.Parse(Reader.GetAttribute("ID").Substring(2), NumberStyles.HexNumber);
-							CScriptObjectManager.CPropertyData StructProperty = CScriptObjectManager.Properties[StructID];
-							// The struct's count text is stored on the shared property entry, so
-							// the last struct read sets the value everyone sees.
+							CScriptObjectManager.CPropertyData Shared = CScriptObjectManager.Properties[StructID];
+							// The struct's count text goes on a copy of the shared entry, so each
+							// use of the struct keeps its own count.
+							CScriptObjectManager.CPropertyData StructProperty = new CScriptObjectManager.CPropertyData(StructID, Shared.Name, Shared.Type, null);
 							Reader.ReadToFollowing("count");
 							StructProperty.Specification = Reader.ReadElementContentAsString();
 							Data.Properties.Add(StructProperty);

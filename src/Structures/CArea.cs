@@ -102,11 +102,15 @@ namespace Retro.Structures
 
             MREA.SaveArea(this);
             MREA.Write(Writer, CGameManager.CompressAreas);
+
+            // Like Open, a temporary MREA is closed once used.
+            if (this.MREABacking == null)
+                MREA.Close();
         }
 
         /// <summary>
-        /// Layers are closed before they are nulled, because Close on a layer releases its own
-        /// lists. After this the area must be reopened.
+        /// Layers are closed before they are dropped, because Close on a layer releases its own
+        /// lists. After this the area must be reopened; Open refills the empty layer list.
         /// </summary>
         public override void Close()
         {
@@ -124,8 +128,9 @@ namespace Retro.Structures
             if (this.GeneratedObjects != null)
                 this.GeneratedObjects.Close();
 
-            this.Layers = null;
+            this.Layers = new List<CScriptLayer>();
             this.GeneratedObjects = null;
+            this.Opened = false;
         }
 
         // This can be called to return a name for this area.

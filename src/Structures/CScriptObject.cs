@@ -125,8 +125,8 @@ namespace Retro.Structures
         }
 
         /// <summary>
-        /// MemberwiseClone shares ForeignConnections with the original. Copied connections are the
-        /// same CConnection objects as the original's.
+        /// The copy starts with no incoming links (CopyConnections gives it the original's). Copied
+        /// connections are the same CConnection objects as the original's.
         /// </summary>
         public CScriptObject Copy(bool CopyConnections)
         {
@@ -134,6 +134,7 @@ namespace Retro.Structures
             CScriptObject NewObject = (CScriptObject)this.MemberwiseClone();
 
             // Set deep copies of the necessary properties
+            NewObject.ForeignConnections = new List<CConnection>();
             if (CopyConnections)
                 NewObject.Connections = new List<CConnection>(this.Connections);
             else

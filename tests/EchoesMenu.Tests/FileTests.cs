@@ -185,5 +185,108 @@ namespace EchoesMenu.Tests
             CAssetManager.SaveFile(new byte[64], 0x98, "MREA", false);
             Assert.Throws<Misc.WrongFileException>(() => new MREA(0x98));
         }
+
+        [Fact]
+        public void AreaOpensAgainAfterClose()
+        {
+            TestGame.Setup();
+            CAssetManager.SaveFile(TestGame.AreaFile(TwoLayerArea(), false), 0x99, "MREA", false);
+            CArea Area = new CArea(0x99);
+            Area.SetMREABacking(0x99);
+            Area.Open();
+            Area.Close();
+
+            Area.Open();
+            Assert.Equal(new[] { 1u, 2u }, Area.Layers.SelectMany(L => L.Instances).Select(O => O.ID));
+        }
+    }
+
+    public class PAKTests
+    {
+        [Fact]
+        public void VersionTwoArchiveReadsBackAfterWriting()
+        {
+            TestGame.Setup();
+            string Path = TestGame.TempFolder() + "Two.pak";
+            using (FileStream Stream = new FileStream(Path, FileMode.Create))
+            {
+                // Header and hash, the three section lengths, then an empty main-file list and file list.
+                Stream.WriteInt((int)PAK.VersionEnum.TWO);
+                Stream.WritePadding(0x40);
+                Stream.WriteInt(3);
+                foreach (string Type in new[] { "STRG", "RSHD", "DATA" })
+                {
+                    Stream.WriteType(Type);
+                    Stream.WriteInt(Type == "DATA" ? 0 : 0x40);
+                }
+                Stream.WritePadding(0x40);
+                Stream.WriteInt(0);
+                Stream.WritePadding(0x40);
+                Stream.WriteInt(0);
+                Stream.WritePadding(0x40);
+            }
+            byte[] Data = Enumerable.Range(0, 0x20).Select(i => (byte)i).ToArray();
+
+            PAK Pak = new PAK(Path);
+            Pak.MainFiles.Add(new PAK.CMainFile() { Type = "MLVL", Name = "World", ID = 0x1234 });
+            CAssetManager.SaveFile(Data, 0x1234, "MLVL", false);
+            Pak.InsertFileAt(0x1234, 0);
+            Pak.Write(false);
+
+            PAK Back = new PAK(Path);
+            Assert.Equal(("World", "MLVL", 0x1234UL), (Back.MainFiles.Single().Name, Back.MainFiles[0].Type, Back.MainFiles[0].ID));
+            Assert.Equal(Data, Back.GetFile(0x1234));
+        }
+
+        [Fact]
+        public void WritingToAnotherPathLeavesTheOriginal()
+        {
+            TestGame.Setup();
+            string Folder = TestGame.TempFolder();
+            TestGame.WritePak(Folder + "Original.pak", 1, "World", new Dictionary<ulong, (string, byte[])>() { [1] = ("MLVL", new byte[0x20]) });
+            byte[] Original = File.ReadAllBytes(Folder + "Original.pak");
+
+            CAssetManager.OpenPak(Folder + "Original.pak", false);
+            PAK Pak = CAssetManager.GetPak("Original").Pak;
+            CAssetManager.SaveFile(new byte[] { 5, 6 }, 2, "STRG", false);
+            Pak.InsertFileAt(2, 0);
+            Pak.Write(Folder + "Copy.pak", false);
+
+            Assert.Equal(Original, File.ReadAllBytes(Folder + "Original.pak"));
+            Assert.Equal(new ulong[] { 1, 2 }, new PAK(Folder + "Copy.pak").AssetIndex);
+        }
+    }
+
+    public class AssetManagerTests
+    {
+        [Fact]
+        public void FolderAssetsAreFoundAndAPakOpensAfterTheFolderCloses()
+        {
+            TestGame.Setup();
+            string Folder = TestGame.TempFolder();
+            TestGame.WritePak(Folder + "World.pak", 1, "World", new Dictionary<ulong, (string, byte[])>());
+            CStringTable Table = new CStringTable() { AssetID = 0xABCD };
+            Table.AddString(null, "Folder");
+            File.WriteAllBytes(Folder + "0000ABCD.STRG", TestGame.Save(S => Table.Save(S)));
+
+            // The folder named without its trailing separator.
+            CAssetManager.OpenFolder(Folder.TrimEnd('/'));
+            Assert.Equal("Folder", ((CStringTable)CStructureManager.OpenStructure(0xABCD)).GetString(0));
+            CGameManager.Close();
+
+            CAssetManager.OpenPak(Folder + "World.pak", false);
+            Assert.NotNull(CAssetManager.GetPak("World"));
+        }
+
+        [Fact]
+        public void UpdatedStructureIsReadFromItsStart()
+        {
+            TestGame.Setup();
+            CStringTable Table = new CStringTable() { AssetID = 0x55 };
+            Table.AddString(null, "Updated");
+            CStructureManager.AddStructure(Table);
+
+            Assert.Equal(TestGame.Save(S => Table.Save(S)), Misc.ConvertStreamToMemoryStream(CAssetManager.GetFile(0x55, true, false)).ToArray());
+        }
     }
 }

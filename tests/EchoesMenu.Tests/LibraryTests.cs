@@ -24,6 +24,21 @@ namespace EchoesMenu.Tests
             Compressed.Position = 0;
             Assert.Equal(Data, Compression.GetCompressor().DecompressFile(Compressed, Data.Length).ToArray());
         }
+
+        [Fact]
+        public void TinyBlocksCompressOrAreStored()
+        {
+            TestGame.Setup();
+            byte[] Tiny = { 7 };
+            Assert.Equal(Tiny, Compression.GetCompressor().Decompress(Compression.GetCompressor().Compress(Tiny), 1));
+
+            // zlib's output for three bytes is longer than they are, so the block is stored.
+            Compression.SetCompressor(Compression.ECompressionType.ZLIB);
+            MemoryStream Stored = Compression.GetCompressor().CompressFile(new MemoryStream(new byte[] { 1, 2, 3 }));
+            Stored.Position = 0;
+            Assert.Equal(new byte[] { 1, 2, 3 }, Compression.GetCompressor().DecompressFile(Stored, 3).ToArray());
+            Compression.SetCompressor(Compression.ECompressionType.LZO);
+        }
     }
 
     public class ScriptObjectTests
@@ -96,6 +111,45 @@ namespace EchoesMenu.Tests
             Assert.True((bool)Read[1].Properties[9].Value);
             Assert.Equal(62, (int)Read[2].Properties[9].Value);
             Assert.Equal((0x70E48580UL, 1), ((ulong)Read[3].Properties[10].Value, (int)Read[3].Properties[11].Value));
+        }
+
+        [Fact]
+        public void TemplatesKeepEachObjectsOwnNameAndCounts()
+        {
+            TestGame.Setup();
+            string Folder = TestGame.TempFolder();
+            Directory.CreateDirectory(Folder + "MP2");
+            File.WriteAllText(Folder + "MP2/Properties.xml", "<Properties><struct ID=\"0xFFFFFFFF\" name=\"Root\"/><struct ID=\"0x00000001\" name=\"Pair\"/><property ID=\"0x00000002\" name=\"Value\" type=\"long\"/></Properties>");
+            File.WriteAllText(Folder + "MP2/MasterTemplate.xml", "<Objects><object ID=\"AAAA\" name=\"First\"/><object ID=\"BBBB\" name=\"Second\"/></Objects>");
+            // Laid out as the program's templates are, with space after each count.
+            File.WriteAllText(Folder + "MP2/First.xml", "<First><count>1</count> <struct ID=\"0x00000001\"><count>2</count> <property ID=\"0x00000002\"/><property ID=\"0x00000002\"/></struct></First>");
+            File.WriteAllText(Folder + "MP2/Second.xml", "<Second><count>2</count> <struct ID=\"0x00000001\"><count>1</count> <property ID=\"0x00000002\"/></struct><property ID=\"0x00000002\"/></Second>");
+            CXmlManager.InternalAssembly = null;
+            CXmlManager.TemplatePath = Folder;
+            CXmlManager.ReadProperties();
+            CScriptObjectManager.ObjectData.Clear();
+            CXmlManager.ReadMasterTemplate();
+            CXmlManager.ReadObjectTemplates();
+
+            CScriptObjectManager.CScriptObjectData First = CScriptObjectManager.ObjectData["AAAA"], Second = CScriptObjectManager.ObjectData["BBBB"];
+            Assert.Equal(("First", "1", "2"), (First.Properties[0].Name, First.Properties[0].Specification, First.Properties[1].Specification));
+            Assert.Equal(("Second", "2", "1"), (Second.Properties[0].Name, Second.Properties[0].Specification, Second.Properties[1].Specification));
+            TestGame.Setup();
+        }
+
+        [Fact]
+        public void CopyTakesOverTheIncomingLinks()
+        {
+            TestGame.Setup();
+            CScriptObject Source = TestGame.Object("RELY", 1), Target = TestGame.Object("RELY", 2);
+            Source.AddConnection("Zero", "Activate", Target);
+            CScriptObject Copy = Target.Copy();
+            Copy.ID = 3;
+
+            Target.CopyConnections(Copy);
+            Assert.Equal(new uint[] { 2, 3 }, Source.Connections.Select(C => C.TargetID));
+            Assert.Same(Source, Assert.Single(Copy.ForeignConnections).SourceObject);
+            Assert.Single(Target.ForeignConnections);
         }
 
         [Fact]
