@@ -59,9 +59,9 @@ namespace EchoesMenu
                     {
                         // Turning off DoExceptions skips the pak version check in CheckFolder.
                         case "-e": CSettings.DoExceptions = false; break;
-                        case "-b":
-                            // "-b" consumes the next argument, so a trailing "-b" with nothing
-                            // after it throws an index error here.
+                        case "-b" when i + 1 < args.Length:
+                            // "-b" consumes the next argument; a trailing "-b" with nothing after
+                            // it is ignored.
                             string Folder = Retro.Misc.FixFolder(args[++i]);
                             // A backup folder that does not exist is ignored without a message and
                             // BackupFolder stays null.

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Retro;
 using Retro.Files;
 using Retro.Managers;
 using Retro.Structures;
@@ -17,6 +19,13 @@ namespace EchoesMenu.Tests
 
         private static string Run(string Input, params string[] Args)
         {
+            string Output = RunWithErrors(Input, Args);
+            Assert.DoesNotContain("error", Output);
+            return Output;
+        }
+
+        private static string RunWithErrors(string Input, params string[] Args)
+        {
             ProcessStartInfo Start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             Start.ArgumentList.Add(typeof(CMain).Assembly.Location);
             foreach (string Arg in Args)
@@ -27,7 +36,6 @@ namespace EchoesMenu.Tests
                 Process.StandardInput.Close();
                 string Output = Process.StandardOutput.ReadToEnd() + Process.StandardError.ReadToEnd();
                 Process.WaitForExit();
-                Assert.DoesNotContain("error", Output);
                 return Output;
             }
         }
@@ -88,6 +96,19 @@ namespace EchoesMenu.Tests
             string Folder = GameFolder();
             Run("", Folder, "-e");
             Assert.True(CheckPatched(Folder));
+        }
+
+        [Fact]
+        public void NoExceptionsSkipsThePakVersionCheck()
+        {
+            string Folder = GameFolder();
+            // The second pak holds a world of another version.
+            byte[] World = TestGame.Save(S => { S.WriteInt(unchecked((int)0xDEAFBABE)); S.WriteInt(0x19); });
+            TestGame.WritePak(Folder + Prefix + "2.pak", 1, "World", new Dictionary<ulong, (string, byte[])>() { [1] = ("MLVL", World) });
+
+            string Output = RunWithErrors("", Folder, "-e");
+            Assert.Contains("Saving " + Prefix + "1.pak", Output);
+            Assert.Contains("An error occured!", Output);
         }
 
         [Fact]
