@@ -332,24 +332,6 @@ namespace Retro.Managers
 			return Type == CScriptObject.EPropertyType.Struct || Type == CScriptObject.EPropertyType.StructNoCount;
 		}
 
-		/// <summary>
-		/// How many entries follow a struct entry in the flattened list as its descendants.
-		/// </summary>
-		public static int CountDescendants(List<CScriptObject.CProperty> List, int Index)
-		{
-			if (!IsStruct(List[Index].Type))
-				return 0;
-
-			int Descendants = 0;
-			int Count = Convert.ToInt32(List[Index].Value);
-			for (int i = 0; i < Count; i++)
-			{
-				int Child = Index + 1 + Descendants;
-				Descendants += 1 + CountDescendants(List, Child);
-			}
-			return Descendants;
-		}
-
 		private static object ReadValue(Stream Stream, CScriptObject.EPropertyType Type, int Size)
 		{
 			switch (Type)
