@@ -107,16 +107,14 @@ namespace EchoesMenu
             if (CSettings.FirstWarpNotSet)
                 CSubmenus.SetupMMUInitialWarp(World.AssetID, Area.AssetID, Area.GetName());
 
-            // Despite the names, this collects DOCK instances, MemoryRelays holds SLCT and Timers
-            // holds MRLY.
-            List<CScriptObject> LayerControllers = new List<CScriptObject>();
+            List<CScriptObject> Docks = new List<CScriptObject>();
 
             // Determine if it's a dark room or not
             bool IsDarkWorld = false;
 
+            List<CScriptObject> AreaLoadSpecialFunctions = new List<CScriptObject>();
             List<CScriptObject> ExistingLayerControllers = new List<CScriptObject>();
             List<CScriptObject> MemoryRelays = new List<CScriptObject>();
-            List<CScriptObject> Timers = new List<CScriptObject>();
 
             // Loop through the scriptlayers to find the relevant instances
             foreach (CScriptLayer Layer in Area.Layers)
@@ -125,14 +123,14 @@ namespace EchoesMenu
                 {
                     switch (Obj.Type)
                     {
-                        case "DOCK": LayerControllers.Add(Obj); break;
+                        case "DOCK": Docks.Add(Obj); break;
                         // The last REAA found decides the world. An area without a REAA counts as
                         // light.
                         case "REAA": IsDarkWorld = (bool)Obj.Properties[9].Value; break;
-                        case "SPFN": if ((int)Obj.Properties[9].Value == 62) ExistingLayerControllers.Add(Obj); break;
+                        case "SPFN": if ((int)Obj.Properties[9].Value == 62) AreaLoadSpecialFunctions.Add(Obj); break;
                         // Only layer controllers that target this same area are kept.
-                        case "SLCT": if ((ulong)Obj.Properties[10].Value == Area.AreaID) MemoryRelays.Add(Obj); break;
-                        case "MRLY": Timers.Add(Obj); break;
+                        case "SLCT": if ((ulong)Obj.Properties[10].Value == Area.AreaID) ExistingLayerControllers.Add(Obj); break;
+                        case "MRLY": MemoryRelays.Add(Obj); break;
                         default: break;
                     }
                 }
@@ -148,7 +146,7 @@ namespace EchoesMenu
             // only modify the area if all its other docks have the same state
             bool dockState = false;
             bool isFirstLocal = false;
-            foreach (CScriptObject obj in LayerControllers)
+            foreach (CScriptObject obj in Docks)
             {
                 if (!(bool)obj.Properties[11].Value)
                 {
@@ -323,16 +321,16 @@ namespace EchoesMenu
 
                 // Existing SPFN objects with Properties[9] equal to 62 get mirrored, so whatever
                 // stops or starts them also toggles the menu's auto-load controller.
-                foreach (CScriptObject ScriptObject in ExistingLayerControllers)
+                foreach (CScriptObject ScriptObject in AreaLoadSpecialFunctions)
                 {
                     // The count is read once, so connections added by CMisc.Connect are not
                     // revisited.
                     for (int i = 0, count = ScriptObject.ForeignConnections.Count; i < count; i++)
                     {
                         CScriptObject.CConnection Conn = ScriptObject.ForeignConnections[i];
-                        if ((uint)Conn.Message == 1398034256) // Stop
+                        if (Conn.Message == 1398034256) // Stop
                             CMisc.Connect(MenuLoadLoaderLayer, Conn, OO_ALCT_Load, 1145263190); // Deactivate
-                        else if ((uint)Conn.Message == 1398035028) // Start
+                        else if (Conn.Message == 1398035028) // Start
                             CMisc.Connect(MenuLoadLoaderLayer, Conn, OO_ALCT_Load, 1094931542); // Activate
                     }
                 }
@@ -341,7 +339,7 @@ namespace EchoesMenu
             {
                 // Without dockState, opening the switch zeroes every DOCK instance in the room and
                 // maxes the menu dock.
-                foreach (CScriptObject ScriptObject in LayerControllers)
+                foreach (CScriptObject ScriptObject in Docks)
                     OO_SWCH_LoadLoader.AddConnection("Open", "SetToZero", ScriptObject);
 
                 OO_SWCH_LoadLoader.AddConnection("Open", "SetToMax", OO_DOCK_Menu);
@@ -352,7 +350,7 @@ namespace EchoesMenu
             #region Layer Switching Layer
 
             // We create the Layer Switch Layer with its CGuiMenu (and assets)
-            CScriptLayer MenuLayerSwitchLayer = CreateLayerSwitchMenu(Area, dockState ? MenuLoadLoaderLayer : MenuLoaderLayer, MemoryRelays, Timers);
+            CScriptLayer MenuLayerSwitchLayer = CreateLayerSwitchMenu(Area, dockState ? MenuLoadLoaderLayer : MenuLoaderLayer, ExistingLayerControllers, MemoryRelays);
             
 
             // SLCT - Load Layer Switch Layer
@@ -423,7 +421,7 @@ namespace EchoesMenu
         {
             // Loop through the layers to get the data required
             List<string> LayerNames = new List<string>();
-            List<CScriptObject> TimerDeactivateLayerControllers = new List<CScriptObject>();
+            List<CScriptObject> LayerSwitches = new List<CScriptObject>();
             List<CScriptObject> LayerSwitchLayerControllers = new List<CScriptObject>();
 
             foreach (CScriptLayer Layer in Area.Layers)
@@ -446,8 +444,8 @@ namespace EchoesMenu
                 CScriptObject LayerController = CMenuInstances.GetScriptLayerController(Area.AreaID, LayerID, false);
                 LayerController.SetName("Switch Layer " + LayerID);
                 // LayerNames and LayerSwitchLayerControllers grow together, one entry per kept
-                // layer. TimerDeactivateLayerControllers is not filled in the excepted area, so
-                // there it can be shorter.
+                // layer. LayerSwitches is not filled in the excepted area, so there it can be
+                // shorter.
                 LayerSwitchLayerControllers.Add(LayerController);
 
                 // After 0.01 seconds, turn on SWCH
@@ -458,7 +456,7 @@ namespace EchoesMenu
                     CScriptObject LayerSwitch = CMenuInstances.GetSwitch();
                     LayerSwitch.SetName("Is Layer " + LayerID + " on?");
                     MenuLoaderLayer.AddInstance(LayerSwitch);
-                    TimerDeactivateLayerControllers.Add(LayerSwitch);
+                    LayerSwitches.Add(LayerSwitch);
 
                     // This timer lives in the target layer itself, so it can only open the switch
                     // while that layer is loaded.
@@ -467,7 +465,6 @@ namespace EchoesMenu
                     Layer.AddInstance(Timer);
                     Timer.AddConnection("Zero", "Open", LayerSwitch);
 
-                    // The compared list is whatever the caller passed third.
                     foreach (CScriptObject ScriptObject in ExistingLayerControllers)
                     {
                         if ((int)ScriptObject.Properties[11].Value == LayerID)
@@ -477,9 +474,9 @@ namespace EchoesMenu
                             for (int i = 0, count = ScriptObject.ForeignConnections.Count; i < count; i++)
                             {
                                 CScriptObject.CConnection Conn = ScriptObject.ForeignConnections[i];
-                                if ((uint)Conn.Message == 1145389906) // Decrement
+                                if (Conn.Message == 1145389906) // Decrement
                                     CMisc.Connect(MenuLoaderLayer, Conn, LayerSwitch, 1129074515); // Close
-                                else if ((uint)Conn.Message == 1229865810) // Increment
+                                else if (Conn.Message == 1229865810) // Increment
                                     CMisc.Connect(MenuLoaderLayer, Conn, LayerSwitch, 1330660686); // Open
                             }
                         }
@@ -512,7 +509,7 @@ namespace EchoesMenu
             UInt64 StrgID = CMain.GetAssetID();
             SaveSTRGInPak(Area, StrgID);
 
-            CMenuCreation.CreateAreaMenu(OO_GUNM_LayerMenu, OO_RELY_LayerMenuOccRelay, MenuLayerSwitchLayer, LayerNames, TimerDeactivateLayerControllers, LayerSwitchLayerControllers, MemoryRelays, StrgID);
+            CMenuCreation.CreateAreaMenu(OO_GUNM_LayerMenu, OO_RELY_LayerMenuOccRelay, MenuLayerSwitchLayer, LayerNames, LayerSwitches, LayerSwitchLayerControllers, MemoryRelays, StrgID);
 
             #endregion
 
