@@ -4,7 +4,6 @@ using static Retro.Misc;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Retro.Files
 {
@@ -381,9 +380,7 @@ namespace Retro.Files
                 if (Decompress)
                 {
                     Compression.Compression Compressor = Compression.Compression.GetCompressor();
-                    byte[] Decompressed = Compressor.DecompressFile(new MemoryStream(Data)).ToArray();
-
-                    return Decompressed.ToArray();
+                    return Compressor.DecompressFile(new MemoryStream(Data)).ToArray();
                 }
             }
 
@@ -610,9 +607,8 @@ namespace Retro.Files
                 bool Compressed = InfoObj.Compressed;
                 
                 Writer.WriteBytes(Data.ToArray());
-                // Streams whose source is "!!SavedFile" are left open here, so their owner can
-                // still use them.
-                if (!InfoObj.Source.Equals("!!SavedFile"))
+                // Saved files' streams are left open here, so their owner can still use them.
+                if (!InfoObj.Source.Equals(CAssetManager.SavedFileSource))
                     Data.Dispose();
 
                 switch (Version)

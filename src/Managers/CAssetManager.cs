@@ -20,7 +20,7 @@ namespace Retro.Managers
         /// The "!!" prefix marks sources that are not real pak names, so they cannot clash with the
         /// name of a pak opened from disk.
         /// </summary>
-        private const string SavedFileSource = "!!SavedFile";
+        public const string SavedFileSource = "!!SavedFile";
         public const string StructureSource = "!!Structure";
 
         public enum EAssetIDLength { Four = 4, Eight = 8 }

@@ -188,7 +188,7 @@ namespace Retro.Managers
 			else
 			{ OpenStructures[OpenStructure.AssetID] = OpenStructure; }
 			// Also records the structure with the asset manager so the ID resolves to its type.
-			CAssetManager.SetAssetInfo(Structure.AssetID, "!!Structure", false, Structure.Type, 0);
+			CAssetManager.SetAssetInfo(Structure.AssetID, CAssetManager.StructureSource, false, Structure.Type, 0);
 		}
 
 		/// <summary>
