@@ -216,26 +216,26 @@ namespace Retro.Managers
 		{
 			//Don't close custom structures.
 			List<CStructure> StreamedStructures = new List<CStructure>();
-			foreach (KeyValuePair<ulong, COpenStructure> a in OpenStructures)
+			foreach (KeyValuePair<ulong, COpenStructure> Pair in OpenStructures)
 			{
-				if (a.Value.Structure != null && a.Value.Structure.CanClose)
+				if (Pair.Value.Structure != null && Pair.Value.Structure.CanClose)
 				{
-					a.Value.Structure.Close();
+					Pair.Value.Structure.Close();
 					continue;
 				}
 
 				// This dereferences Structure, so an entry whose Structure is null throws here.
-				if (!a.Value.Structure.CanClose)
+				if (!Pair.Value.Structure.CanClose)
 				{
-					StreamedStructures.Add(a.Value.Structure);
+					StreamedStructures.Add(Pair.Value.Structure);
 				}
 			}
 			OpenStructures.Clear();
 			OpenStructures = null;
 			// Rebuilt before the re-adds, because AddStructure writes into this dictionary.
 			OpenStructures = new Dictionary<ulong, COpenStructure>();
-			foreach (CStructure a in StreamedStructures)
-			{	AddStructure(a);	}
+			foreach (CStructure Structure in StreamedStructures)
+			{	AddStructure(Structure);	}
 		}
 	}
 }

@@ -83,10 +83,10 @@ namespace Retro.Managers
 			FolderPath = FolderPath.Replace('/', '.');
 			string[] Files = InternalAssembly.GetManifestResourceNames();
 			List<string> RetFiles = new List<string>();
-			foreach (string z in Files)
+			foreach (string Resource in Files)
 			{
-				if (z.Contains(FolderPath))
-				{ RetFiles.Add(z); }
+				if (Resource.Contains(FolderPath))
+				{ RetFiles.Add(Resource); }
 			}
 			return RetFiles.ToArray();
 		}
@@ -421,8 +421,8 @@ namespace Retro.Managers
 		/// </summary>
 		public static void ReadOthers()
 		{
-			string OtherPath2 = GetPath() + OtherPath;
-			string TemplateFile = OtherPath2 + MasterTemplatePath;
+			string OtherFolder = GetPath() + OtherPath;
+			string TemplateFile = OtherFolder + MasterTemplatePath;
 			using (XmlReader Reader = GetReader(TemplateFile))
 			{
 				while (Reader.Read())
@@ -438,7 +438,7 @@ namespace Retro.Managers
 
 			foreach (KeyValuePair<string, CScriptObjectManager.CScriptObjectData> Object in CScriptObjectManager.OtherData)
 			{
-				using (XmlReader Reader = GetReader(OtherPath2 + Object.Value.Name + ".xml"))
+				using (XmlReader Reader = GetReader(OtherFolder + Object.Value.Name + ".xml"))
 				{
 					if (CGameManager.GetVersion() == CGameManager.EGameVersion.Prime)
 					{ ReadObjectProperties_OldFormat(Reader, Object.Value); }

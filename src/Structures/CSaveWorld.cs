@@ -33,8 +33,8 @@ namespace Retro.Structures
 
         public override void Open()
         {
-            SAVW Save = new SAVW(AssetID);
-            Save.OpenSaveWorld(this);
+            SAVW SAVW = new SAVW(AssetID);
+            SAVW.OpenSaveWorld(this);
         }
 
         public override void Save(System.IO.Stream Stream)

@@ -61,8 +61,8 @@ namespace Retro.Structures
         // I/O
         public override void Open()
         {
-            MLVL Open = new MLVL(AssetID);
-            Open.OpenWorld(this);
+            MLVL MLVL = new MLVL(AssetID);
+            MLVL.OpenWorld(this);
             // Links are built only when every area has been opened, since unopened areas
             // contribute no layers or instances.
             if (CGameManager.OpenAreas)
