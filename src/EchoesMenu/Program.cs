@@ -173,20 +173,14 @@ namespace EchoesMenu
         public static bool DoExceptions = true;
 
         public static ulong BaseAssetID = 0x4D4E5500;
-        /// <summary>
-        /// Equals 0x4D4E5500, the same value as BaseAssetID.
-        /// </summary>
-        public static ulong BaseMREAID = ((ulong)0x4D4E55 << 8);
+        public static ulong BaseMREAID = BaseAssetID;
         public static uint InstanceID = 0xD50001;
         public static uint MenuExitInstanceID = 0xD55001;
         public static uint MenuLayerInstanceID = 0xD55002;
         public static uint MMUWarpInstanceID = 0xD55003;
         public static uint CameraID;
-        /// <summary>
-        /// Equals 0x4D4E5400; MenuReplacementStrgID below is this plus one, 0x4D4E5401.
-        /// </summary>
-        public static ulong BaseAreaID = ((ulong)0x4D4E54 << 8);
-        public static ulong MenuReplacementStrgID = ((ulong)0x4D4E54 << 8) + 0x1;
+        public static ulong BaseAreaID = 0x4D4E5400;
+        public static ulong MenuReplacementStrgID = BaseAreaID + 1;
 
         //File Data
         public static CScriptObject MainMenu;
